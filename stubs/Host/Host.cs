@@ -1,7 +1,6 @@
 // Stand-in for the host program's framework: only what the plug-in and the example host call.
 using System;
 using System.Threading;
-using EasyAoi.Halcon.Framework;
 
 namespace EasyAoi.Halcon
 {
