@@ -70,7 +70,7 @@ namespace Tests
             _io.Di = 1;
             Assert.True(Until(() => { lock (triggers) return triggers.Count > 0; }));
             _io.Di = 0;
-            Assert.Equal((SorterSender.AllCell, 0), triggers[0]);
+            lock (triggers) Assert.Equal((SorterSender.AllCell, 0), triggers[0]);
             Assert.Contains(Written(), value => (value & 0x02) != 0);
             Assert.True(Until(() => _io.Do == 0x01));
         }
