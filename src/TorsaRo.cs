@@ -86,7 +86,7 @@ namespace TorsaRo
         {
             // _TrigeResting makes a held trigger input fire only once; it is cleared by the
             // background task only after the sorter leaves ByPass/ByPassing and GET0 is switched
-            // off.
+            // off, or that write fails.
             if (!_TrigeResting)
                 if (s)
                 {
@@ -109,12 +109,18 @@ namespace TorsaRo
                         {
                         }
 
-                        // 关闭GET0信号
-                        System.Threading.Thread.Sleep(20);
-                        WriteDobit(1, 1, 0);
-                        System.Threading.Thread.Sleep(20);
-                        Log.Debug("GetTrigger0 OFF");
-                        _TrigeResting = false;
+                        try
+                        {
+                            // 关闭GET0信号
+                            System.Threading.Thread.Sleep(20);
+                            WriteDobit(1, 1, 0);
+                            System.Threading.Thread.Sleep(20);
+                            Log.Debug("GetTrigger0 OFF");
+                        }
+                        finally
+                        {
+                            _TrigeResting = false;
+                        }
                     });
 
                     // 复位GRS1,GRS2信号
@@ -248,7 +254,7 @@ namespace TorsaRo
                 while (_port.BytesToRead > 0)
                 {
                     var temp = new byte[_port.BytesToRead];
-                    _port.Read(temp, 0, _port.BytesToRead);
+                    _port.Read(temp, 0, temp.Length);
                 }
                 // 发送数据到设备
                 var WriteBytes = new byte[4];
@@ -260,22 +266,29 @@ namespace TorsaRo
                 WriteBytes[3] = 0x0d;
                 _port.Write(WriteBytes, 0, 4);
 
-                // 等待应答结果值
-                while (true)
+                try
                 {
-                    var rbit = _port.ReadByte();
-                    if (rbit == 0x0d)
-                        break;
-                    else
-                        _commandBytes[_commandIndex++] = (byte)rbit;
-                }
+                    // 等待应答结果值
+                    while (true)
+                    {
+                        var rbit = _port.ReadByte();
+                        if (rbit == 0x0d)
+                            break;
+                        else
+                            _commandBytes[_commandIndex++] = (byte)rbit;
+                    }
 
-                // The digit is the fifth reply byte, before the 0x0d; value = byte - 0x30, so bit
-                // 0 is the trigger input and bit 1 the GRS request read by the polling loop.
-                value = _commandBytes[4] - 0x30;
-                for (int i = 0; i < _commandIndex; i++)
-                    _commandBytes[i] = 0x00;
-                _commandIndex = 0;
+                    // The digit is the fifth reply byte, before the 0x0d; value = byte - 0x30, so bit
+                    // 0 is the trigger input and bit 1 the GRS request read by the polling loop.
+                    value = _commandBytes[4] - 0x30;
+                }
+                finally
+                {
+                    // Also after a reply that times out partway, so the next reply starts at index 0.
+                    for (int i = 0; i < _commandIndex; i++)
+                        _commandBytes[i] = 0x00;
+                    _commandIndex = 0;
+                }
             }
 
 

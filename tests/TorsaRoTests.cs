@@ -93,6 +93,19 @@ namespace Tests
             CoreManager.Instance.SorterStatus = SorterStatusType.Normal;
             Assert.True(Until(() => _io.Do == 0x01));
             Assert.Equal(1, triggers);
+
+            // A GET0-off write whose reply times out still frees the next trigger.
+            CoreManager.Instance.SorterStatus = SorterStatusType.ByPass;
+            _io.Di = 1;
+            Assert.True(Until(() => triggers == 2));
+            _io.Di = 0;
+            _io.CutReplies = true;
+            CoreManager.Instance.SorterStatus = SorterStatusType.Normal;
+            Assert.True(Until(() => _io.Do == 0x01));
+            Thread.Sleep(400);
+            _io.CutReplies = false;
+            _io.Di = 1;
+            Assert.True(Until(() => triggers == 3));
         }
 
         [Theory]
@@ -141,6 +154,13 @@ namespace Tests
             _io.Di = 3;
             module.ReadDi(1, out var value);
             Assert.Equal(3, value);
+            // A reply cut short times out, and the next read decodes its own reply.
+            _io.CutReplies = true;
+            Assert.Throws<TimeoutException>(() => module.ReadDi(1, out value));
+            _io.CutReplies = false;
+            _io.Di = 0;
+            module.ReadDi(1, out value);
+            Assert.Equal(0, value);
             module.Reset();
             Assert.Equal(0x00, _io.Do);
         }

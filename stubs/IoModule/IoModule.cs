@@ -17,12 +17,16 @@ namespace IoModule
         private volatile bool _running = true;
         private volatile int _di;
         private volatile int _do;
+        private volatile bool _cutReplies;
 
         /// <summary>Input lines: bit 0 trigger, bit 1 grade request.</summary>
         public int Di { get => _di; set => _di = value; }
 
         /// <summary>Output lines as last written by the plug-in.</summary>
         public int Do => _do;
+
+        /// <summary>While set, each reply is sent without its closing CR, as by a module that stalls mid-reply.</summary>
+        public bool CutReplies { get => _cutReplies; set => _cutReplies = value; }
 
         /// <summary>Raised with the whole output word after each write frame.</summary>
         public event Action<int> DoWritten;
@@ -62,7 +66,7 @@ namespace IoModule
                 var reply = Answer(frame.ToString());
                 frame.Clear();
                 if (reply != null)
-                    _port.Write(reply);
+                    _port.Write(_cutReplies ? reply.TrimEnd('\r') : reply);
             }
         }
 
