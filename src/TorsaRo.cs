@@ -20,7 +20,7 @@ namespace TorsaRo
         public string DisplayName { get; } = "TorsaRo";
 
         private bool _resultOk = false;
-        private bool _TrigeResting = false;
+        private bool _triggerLatched = false;
         private int _commandIndex = 0;
         private readonly byte[] _commandBytes = null;
         public TorsaRo()
@@ -84,14 +84,14 @@ namespace TorsaRo
 
         private void GetTrigger0(bool s)
         {
-            // _TrigeResting makes a held trigger input fire only once; it is cleared by the
+            // _triggerLatched makes a held trigger input fire only once; it is cleared by the
             // background task only after the sorter leaves ByPass/ByPassing and GET0 is switched
             // off, or that write fails.
-            if (!_TrigeResting)
+            if (!_triggerLatched)
                 if (s)
                 {
                     // 只允许一次触发
-                    _TrigeResting = true;
+                    _triggerLatched = true;
 
                     Log.Debug("GetTrigger0 On");
 
@@ -119,7 +119,7 @@ namespace TorsaRo
                         }
                         finally
                         {
-                            _TrigeResting = false;
+                            _triggerLatched = false;
                         }
                     });
 
