@@ -100,7 +100,7 @@ namespace TorsaRo
                     // 发送GET0信号
                     WriteDobit(1, 1, 1);
                     System.Threading.Thread.Sleep(20);
-                    var task = Task.Factory.StartNew(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         // Busy-waits without sleeping while the sorter is bypassing, so GET0 stays
                         // on for the whole bypass.
@@ -139,8 +139,7 @@ namespace TorsaRo
                 {
                     Log.Debug("GRS Start0");
                     // 获取品质等级
-                    var cell = _cell;
-                    var grade = cell.Quality;
+                    var grade = _cell.Quality;
                     // Any grade outside 1..5 is treated as 5, which leads to the else branch below
                     // and sets both grade lines.
                     if (grade < 1 || grade > 5) grade = 5;
@@ -171,7 +170,7 @@ namespace TorsaRo
                     WriteDobit(1, 2, 1);
                     Log.Debug("GRS On");
                     // GRS0信号保持复位
-                    var task = Task.Factory.StartNew(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         System.Threading.Thread.Sleep(20);
                         WriteDobit(1, 2, 0);
